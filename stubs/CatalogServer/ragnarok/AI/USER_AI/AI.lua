@@ -1,0 +1,1 @@
+-- Sample user AI script shipped with the client.
