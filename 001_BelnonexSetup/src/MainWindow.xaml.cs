@@ -305,8 +305,9 @@ public partial class MainWindow : Window
     private bool ConfirmDiscard() => confirmDiscard?.Invoke() ?? MessageBox.Show(this, L("Annuler l'installation et supprimer les fichiers déjà téléchargés ? Utilise Pause pour les conserver."), L("Annuler l’installation"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
     /// <summary>
     /// During an install, it only sets discardRequested and cancels, and Install's handlers do the
-    /// deletion. With no install running, it deletes the current game's leftover partial files
-    /// itself and restores the status text after Refresh, as Install does.
+    /// deletion. With no install running, it deletes the leftover partial files itself, of the
+    /// catalog's game or else of the game recorded in the folder, as Refresh offers them, and
+    /// restores the status text after Refresh, as Install does.
     /// </summary>
     private async void CancelInstallation(object s, RoutedEventArgs e)
     {
@@ -320,7 +321,7 @@ public partial class MainWindow : Window
             StatusText.Text = L("Annulation en cours…");
             return;
         }
-        var game = Current;
+        var game = Current ?? GameMaintenance.TryReadInstalled(SafePath.Resolve(FolderBox.Text, selected == "ragnarok" ? "Ragnarok" : "Pandaria"))?.Game;
         // Returns silently when there is nothing incomplete to remove.
         if (game == null || !GameMaintenance.HasIncomplete(FolderBox.Text, game)) return;
         cleaning = true; SetBusy(true); StatusText.Text = L("Suppression des fichiers temporaires…");
