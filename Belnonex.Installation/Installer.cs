@@ -71,24 +71,24 @@ public sealed class Installer(HttpClient http)
   {
    // An existing file is resumed from its length. A file longer than the archive cannot be a
    // prefix, so it is discarded.
-   long value=File.Exists(destination)?new FileInfo(destination).Length:0;if(value>part.Bytes){File.Delete(destination);value=0;}
-   if(value<part.Bytes)
+   long offset=File.Exists(destination)?new FileInfo(destination).Length:0;if(offset>part.Bytes){File.Delete(destination);offset=0;}
+   if(offset<part.Bytes)
    {
-    using var request=new HttpRequestMessage(HttpMethod.Get,uri);if(value>0)request.Headers.Range=new RangeHeaderValue(value,null);
+    using var request=new HttpRequestMessage(HttpMethod.Get,uri);if(offset>0)request.Headers.Range=new RangeHeaderValue(offset,null);
     using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);ValidateUri(response.RequestMessage!.RequestUri!);
     // A 416 means the server cannot serve from this offset. The partial file is dropped, and the
     // retry uses up the second attempt.
-    if(response.StatusCode==HttpStatusCode.RequestedRangeNotSatisfiable&&value>0){File.Delete(destination);continue;}
+    if(response.StatusCode==HttpStatusCode.RequestedRangeNotSatisfiable&&offset>0){File.Delete(destination);continue;}
     response.EnsureSuccessStatusCode();
     // A 206 must start exactly at the local length and report the full archive size. A 200 carries
     // the whole file, so writing restarts from zero with FileMode.Create.
-    if(response.StatusCode==HttpStatusCode.PartialContent){var range=response.Content.Headers.ContentRange;if(range is null||range.From!=value||range.Length!=part.Bytes)throw new InvalidDataException("Reprise de téléchargement incorrecte.");}
-    else if(response.StatusCode==HttpStatusCode.OK)value=0;
+    if(response.StatusCode==HttpStatusCode.PartialContent){var range=response.Content.Headers.ContentRange;if(range is null||range.From!=offset||range.Length!=part.Bytes)throw new InvalidDataException("Reprise de téléchargement incorrecte.");}
+    else if(response.StatusCode==HttpStatusCode.OK)offset=0;
     else throw new InvalidDataException("Réponse de téléchargement inattendue.");
     // For example, resuming at 600 of 1000 bytes requires a Content-Length of 400.
-    if(response.Content.Headers.ContentLength is {} length&&length!=part.Bytes-value)throw new InvalidDataException("Taille de téléchargement incorrecte.");
-    await using(var source=await response.Content.ReadAsStreamAsync(ct))await using(var output=new FileStream(destination,value==0?FileMode.Create:FileMode.Append,FileAccess.Write,FileShare.None,131072,true))
-    {var buffer=new byte[131072];long copied=value,startedAt=value;var timer=Stopwatch.StartNew();long lastReport=0;while(true){using var read=CancellationTokenSource.CreateLinkedTokenSource(ct);read.CancelAfter(TimeSpan.FromSeconds(60));var k=await source.ReadAsync(buffer,read.Token);if(k==0)break;if(copied+k>part.Bytes)throw new InvalidDataException("Archive reçue trop volumineuse.");await output.WriteAsync(buffer.AsMemory(0,k),ct);copied+=k;if(timer.ElapsedMilliseconds-lastReport>=180){progress?.Invoke(copied,(copied-startedAt)/Math.Max(timer.Elapsed.TotalSeconds,.01));lastReport=timer.ElapsedMilliseconds;}}
+    if(response.Content.Headers.ContentLength is {} length&&length!=part.Bytes-offset)throw new InvalidDataException("Taille de téléchargement incorrecte.");
+    await using(var source=await response.Content.ReadAsStreamAsync(ct))await using(var output=new FileStream(destination,offset==0?FileMode.Create:FileMode.Append,FileAccess.Write,FileShare.None,131072,true))
+    {var buffer=new byte[131072];long copied=offset,startedAt=offset;var timer=Stopwatch.StartNew();long lastReport=0;while(true){using var read=CancellationTokenSource.CreateLinkedTokenSource(ct);read.CancelAfter(TimeSpan.FromSeconds(60));var k=await source.ReadAsync(buffer,read.Token);if(k==0)break;if(copied+k>part.Bytes)throw new InvalidDataException("Archive reçue trop volumineuse.");await output.WriteAsync(buffer.AsMemory(0,k),ct);copied+=k;if(timer.ElapsedMilliseconds-lastReport>=180){progress?.Invoke(copied,(copied-startedAt)/Math.Max(timer.Elapsed.TotalSeconds,.01));lastReport=timer.ElapsedMilliseconds;}}
     // A short body keeps the partial file, so a later call resumes from it.
     await output.FlushAsync(ct);if(copied!=part.Bytes)throw new IOException("Téléchargement interrompu. Clique sur Reprendre pour continuer.");progress?.Invoke(copied,0);}
    }

@@ -8,7 +8,7 @@ namespace Belnonex.Installation;
 
 public static partial class SafePath
 {
-    static readonly Regex Reserved = MyRegex();
+    static readonly Regex Reserved = ReservedRegex();
     /// <summary>
     /// Only "/" separators, at most 220 characters, no colon and no leading slash. Segments must be
     /// non-empty, not "." or "..", not end in a dot or space, hold no invalid characters, not be a
@@ -41,5 +41,5 @@ public static partial class SafePath
     /// not.
     /// </summary>
     [GeneratedRegex(@"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\.|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex MyRegex();
+    private static partial Regex ReservedRegex();
 }
