@@ -278,7 +278,7 @@ public partial class MainWindow : Window
             }
             // A broken connection gets a hint to retry, while other errors show UiText.Error's
             // text.
-            Log(error); StatusText.Text = L("L'installation n'a pas pu se terminer."); string message = error is HttpRequestException ? L("La connexion au serveur a été interrompue. Réessaie pour reprendre le téléchargement.") : UiText.Error(error)!; DetailText.Text = message; MessageBox.Show(this, message, L("Installation MidaTra"), MessageBoxButton.OK, MessageBoxImage.Information);
+            Log(error); StatusText.Text = L("L'installation n'a pas pu se terminer."); string message = error is HttpRequestException ? L("La connexion au serveur a été interrompue. Réessaie pour reprendre le téléchargement.") : UiText.Error(error); DetailText.Text = message; MessageBox.Show(this, message, L("Installation MidaTra"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         finally { var status = StatusText.Text; var detail = DetailText.Text; installation.Dispose(); installation = null; cleaning = false; SetBusy(false); Refresh(); StatusText.Text = status; DetailText.Text = detail; }
     }
